@@ -1,0 +1,14 @@
+using Clients.ZendeNix.Models;
+using RestSharp;
+using Serilog;
+
+namespace Clients.ZendeNix.StaffClient
+{
+    public interface IStaffClient
+    {
+        ILogger Logger { get; set; }
+        RestClient RestClient { get; set; }
+        YandexPayConfig Settings { get; }
+        RestResponse GetStaff();
+    }
+}
