@@ -36,7 +36,7 @@ namespace Clients.General.Extensions
         {
             var response = client.Execute<T>(request, logger);
 
-            for (var attempt = 1; attempt < attempts && (response.ResponseStatus != ResponseStatus.Completed || (int)response.StatusCode >= 500); attempt++)
+            for (var attempt = 1; attempt < attempts && IsWorthRetrying(response); attempt++)
             {
                 logger?.Warning("Попытка {Attempt} из {Attempts} запроса {Method} {Resource} не удалась, повтор через {DelaySeconds} с",
                     attempt, attempts, request.Method, request.Resource, delaySeconds);
@@ -48,6 +48,11 @@ namespace Clients.General.Extensions
 
             return response;
         }
+
+        // Нет ответа (соединение не установлено, истек таймаут) или ошибка сервера 5xx;
+        // RestSharp считает Error и ответы 4xx, поэтому смотрим на код ответа
+        private static bool IsWorthRetrying(RestResponse response) =>
+            response.StatusCode == 0 || (int)response.StatusCode >= 500;
 
         private static void LogRequest(RestRequest request, ILogger logger)
         {

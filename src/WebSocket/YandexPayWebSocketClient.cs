@@ -114,6 +114,7 @@ namespace Clients.ZendeNix.WebSocket
 
                 _cancellationTokenSource = new CancellationTokenSource();
                 _buffer = new ArraySegment<byte>(new byte[2048]);
+                RxWebSocketEvent.IsDisconnected(true);
 
                 _logger?.Information("[{0}] WebSocket connection closed.",nameof(YandexPayWebSocketClient));
             }

@@ -68,13 +68,13 @@ namespace Clients.ZendeNix.Tests
             var client = new PaymentClient(Logger, Config, Answer(
                 () => throw new HttpRequestException("connection refused"),
                 () => Json(HttpStatusCode.BadGateway, ""),
-                () => Json(HttpStatusCode.NotFound, "{\"code\":0,\"CodeError\":101}")));
+                () => Json(HttpStatusCode.Conflict, "{\"code\":0,\"CodeError\":103}")));
 
             var response = client.RestClient.SafeExecute<ReturnResponse>(new RestRequest("api/s1/operation/return", Method.Post), Logger, 5, 0);
 
             Assert.Equal(3, _requests.Count);
-            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
-            Assert.Equal(ResponseCodeError.OperationNotFound, response.Data.CodeError);
+            Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+            Assert.Equal(ResponseCodeError.OperationInReturnStatus, response.Data.CodeError);
             Assert.All(_requests, r => Assert.Equal(new[] { "key-1" }, r.Headers.GetValues("api-key")));
         }
 
