@@ -43,7 +43,6 @@ var callback = new TaskCompletionSource<OnPayCallbackResponce?>();
 var waiting  = new YandexPayWebSocketClient(Log.Logger)
     .PaymentWaiting(created.DataSocket.SocketServer, created.SaleToken, result => callback.TrySetResult(result));
 
-await Task.Delay(500);
 Console.WriteLine($"Cancel: {paymentClient.Cancel().Data.Code}");
 
 var handed = await callback.Task.WaitAsync(TimeSpan.FromSeconds(30));

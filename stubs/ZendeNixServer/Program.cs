@@ -146,7 +146,7 @@ namespace Clients.ZendeNix.Stubs
                     operation = operations.LastOrDefault(item => item.PosKey == (string?)body["key"] && StatusOf(item) == Waiting);
                 }
 
-                if (operation == null || !Leave(operation, Waiting, Cancelled))
+                if (operation == null || !Leave(operation, Cancelled))
                 {
                     return Fail(404, 101, "no waiting operation");
                 }
@@ -225,7 +225,7 @@ namespace Clients.ZendeNix.Stubs
                         ["total_cost"]      = operation.Cost + tips
                     };
 
-                    Leave(operation, Waiting, Paid);
+                    Leave(operation, Paid);
                 }
 
                 return Results.Json(new { code = 1 });
@@ -282,18 +282,18 @@ namespace Clients.ZendeNix.Stubs
             {
                 if (operation.Status == Waiting && DateTime.UtcNow >= operation.End)
                 {
-                    Leave(operation, Waiting, Expired);
+                    Leave(operation, Expired);
                 }
 
                 return operation.Status;
             }
         }
 
-        private static bool Leave(Operation operation, int from, int to)
+        private static bool Leave(Operation operation, int to)
         {
             lock (operation)
             {
-                if (operation.Status != from)
+                if (operation.Status != Waiting)
                 {
                     return false;
                 }
