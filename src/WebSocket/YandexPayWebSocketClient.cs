@@ -2,6 +2,7 @@ using Clients.ZendeNix.Models;
 using Newtonsoft.Json;
 using Serilog;
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -80,6 +81,8 @@ namespace Clients.ZendeNix.WebSocket
 
         public async Task PaymentWaiting(string socketServer,string saleToken,Action<OnPayCallbackResponce?> callback)
         {
+            var cancellationTokenSource = _cancellationTokenSource;
+
             try
             {
                 RxWebSocketEvent.IsDisconnected(false);
@@ -91,9 +94,16 @@ namespace Clients.ZendeNix.WebSocket
                 if (_webSocketClient.State == WebSocketState.Open)
                 {
                     await _webSocketClient.SendAsync(SerializeMessage(saleToken), WebSocketMessageType.Text, true, _cancellationTokenSource.Token);
-                    await _webSocketClient.ReceiveAsync(_buffer, _cancellationTokenSource.Token);
+                    using var message = new MemoryStream();
+                    WebSocketReceiveResult received;
+                    do
+                    {
+                        received = await _webSocketClient.ReceiveAsync(_buffer, _cancellationTokenSource.Token);
+                        message.Write(_buffer.Array, _buffer.Offset, received.Count);
+                    }
+                    while (!received.EndOfMessage);
 
-                    callback.Invoke(DeserializeMessage(_buffer));
+                    callback.Invoke(DeserializeMessage(new ArraySegment<byte>(message.ToArray())));
                 }
 
                 CloseWebSocketConnection();                
@@ -101,6 +111,11 @@ namespace Clients.ZendeNix.WebSocket
             catch (Exception ex)
             {
                 _logger?.Information(ex,"[{0}] Failed to executing method {1}: {2}",nameof(PaymentWaiting),nameof(PaymentWaiting),ex.Message);
+
+                if (!cancellationTokenSource.IsCancellationRequested)
+                {
+                    CloseWebSocketConnection();
+                }
             }
         }
 

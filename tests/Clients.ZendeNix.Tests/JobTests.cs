@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text;
 using System.Threading.Tasks;
 using Clients.ZendeNix.Enums;
 using Clients.ZendeNix.Models;
@@ -170,6 +172,31 @@ namespace Clients.ZendeNix.Tests
 
             Assert.False(handed);
             Assert.True(RxWebSocketEvent.IsDisconnectedEvent.Value);
+        }
+
+        [Fact]
+        public async Task PaymentWaitingReadsReplyOfSeveralFramesAndClosesAfterFailure()
+        {
+            var server = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            server.UseWebSockets();
+            server.Map("/socket", async context =>
+            {
+                using var socket = await context.WebSockets.AcceptWebSocketAsync();
+                await socket.ReceiveAsync(new byte[4096], default);
+                var reply = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { sale_token = new string('a', 3000), result = true }));
+                await socket.SendAsync(reply.AsMemory(0, 2500), WebSocketMessageType.Text, false, default);
+                await socket.SendAsync(reply.AsMemory(2500), WebSocketMessageType.Text, true, default);
+            });
+            await server.StartAsync();
+            var socketServer = server.Urls.First().Replace("http", "ws");
+
+            OnPayCallbackResponce handed = null;
+            await new YandexPayWebSocketClient(Logger).PaymentWaiting(socketServer + "/socket", "sale", result => handed = result);
+            Assert.Equal(3000, handed.SaleToken.Length);
+
+            await new YandexPayWebSocketClient(Logger).PaymentWaiting(socketServer + "/missing", "sale", _ => { });
+            Assert.True(RxWebSocketEvent.IsDisconnectedEvent.Value);
+            await server.StopAsync();
         }
 
         [Fact]
