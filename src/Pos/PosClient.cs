@@ -14,7 +14,7 @@ namespace Clients.ZendeNix.Pos
 {
     public class PosClient : IPosClient
     {
-        private readonly RestClient _clients;
+        private readonly RestClient _client;
         private readonly ILogger _logger;
         private const string PosListPath = "api/s1/accounts";
         private const string PosCreatePath = "api/s1/account/create";
@@ -37,8 +37,8 @@ namespace Clients.ZendeNix.Pos
                 ConfigureMessageHandler = configureMessageHandler
             };
 
-            _clients = new RestClient(options) { Authenticator = new Authenticator(settings.ApiKey,settings.UserToken) };
-            _clients.UseNewtonsoftJson();
+            _client = new RestClient(options) { Authenticator = new Authenticator(settings.ApiKey,settings.UserToken) };
+            _client.UseNewtonsoftJson();
         }
 
         public RestResponse<List<PosData>?> GetPos()
@@ -52,7 +52,7 @@ namespace Clients.ZendeNix.Pos
                     Timeout  = (int)TimeSpan.FromSeconds(10).TotalMilliseconds
                 };
 
-                return _clients.Execute<List<PosData>?>(request,_logger);
+                return _client.Execute<List<PosData>?>(request,_logger);
             }
             catch (Exception ex)
             {
@@ -99,7 +99,7 @@ namespace Clients.ZendeNix.Pos
                     Timeout  = (int)TimeSpan.FromSeconds(10).TotalMilliseconds
                 }.AddJsonBody(new {name = posName});
 
-                var result  = _clients.Execute<PosData>(request, _logger);
+                var result  = _client.Execute<PosData>(request, _logger);
 
                 if (!result.IsSuccessful)
                 {
